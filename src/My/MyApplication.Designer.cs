@@ -1,0 +1,19 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using Microsoft.VisualBasic;
+
+namespace MIDETRA.RENLABEX.Global.Tracing.My
+{
+	// NOTE: This file is auto-generated; do not modify it directly.  To make changes,
+	// or if you encounter build errors in this file, go to the Project Designer
+	// (go to Project Properties or double-click the My Project node in
+	// Solution Explorer), and make changes on the Application tab.
+	//
+	[EditorBrowsable(EditorBrowsableState.Never), GeneratedCode("MyTemplate", "8.0.0.0")]
+	internal class MyApplication : Microsoft.VisualBasic.ApplicationServices.ApplicationBase
+	{
+		public MyApplication()
+		{
+		}
+	}
+}

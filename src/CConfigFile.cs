@@ -28,16 +28,19 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 
 		/// <summary>
 		/// Without a parent the lookup starts at the document root; with neither, null comes back.
-		/// The name is pasted into the XPath text, so a double quote in it breaks the query.
+		/// The name is compared with each child section's name attribute, not pasted into the
+		/// XPath text, so it may hold any character, quotes too.
 		/// </summary>
 		public XmlElement GetSection(string aSectionName, XmlElement aParentSection = null)
 		{
 			if (aParentSection == null)
 				aParentSection = m_Settings;
-			if (aParentSection != null)
-				return (XmlElement)(aParentSection.SelectSingleNode("section[@name = \"" + aSectionName + "\"]"));
-			else
-				return null;
+			if (aParentSection != null) {
+				foreach (XmlElement Section in aParentSection.SelectNodes("section[@name]"))
+					if (Section.GetAttribute("name") == aSectionName)
+						return Section;
+			}
+			return null;
 		}
 
 		/// <summary>
@@ -51,11 +54,11 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 				if (aSection == null)
 					return aDefaultValue;
 
-				XmlNode Val = aSection.SelectSingleNode("entry[@name = \"" + aEntryName + "\"]/@value");
-				if (Val == null)
-					return aDefaultValue;
+				foreach (XmlElement Entry in aSection.SelectNodes("entry[@name and @value]"))
+					if (Entry.GetAttribute("name") == aEntryName)
+						return Entry.GetAttribute("value");
 
-				return Val.Value;
+				return aDefaultValue;
 			} catch (Exception e) {
 				Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(e);
 				string GetValue = aDefaultValue;

@@ -48,12 +48,14 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 			// create a new [Method Stack] every time a thread is accessing
 			// this Tracer class
 			int nThreadId = GetCurrentThreadId();
-			// Hashtable is only safe for many readers with one writer, so two threads adding at
-			// once can collide here.
-			Methods = (Stack)(m_ThreadMethods[nThreadId]);
-			if (Methods == null) {
-				Methods = new Stack();
-				m_ThreadMethods.Add(nThreadId, Methods);
+			// Hashtable is only safe for many readers with one writer, so the lookup and the add
+			// are locked together.
+			lock (m_ThreadMethods) {
+				Methods = (Stack)(m_ThreadMethods[nThreadId]);
+				if (Methods == null) {
+					Methods = new Stack();
+					m_ThreadMethods.Add(nThreadId, Methods);
+				}
 			}
 			return Methods;
 		}

@@ -243,7 +243,8 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 				strExceptionInfo = string.Format("{0} ERROR: Exception of type {1} in {2}. Message: {3}", BuildMethodName(aMethod), aEx.GetType().Name, aEx.Source, GetStringRepresentation(aEx.Message));
 				PrintOutput(GetAssemblyTitle(aMethod.DeclaringType.Assembly), strExceptionInfo, ITracer.RTSeverity.Critical);
 			} else {
-				ReportException(aEx);
+				string strExceptionInfo = string.Format("ERROR: Exception of type {0} in {1}. Message: {2}", aEx.GetType().Name, aEx.Source, GetStringRepresentation(aEx.Message));
+				PrintOutput(GetAssemblyTitle(Assembly.GetCallingAssembly()), strExceptionInfo, ITracer.RTSeverity.Critical);
 			}
 		}
 

@@ -51,7 +51,7 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 			// Hashtable is only safe for many readers with one writer, so the lookup and the add
 			// are locked together.
 			lock (m_ThreadMethods) {
-				Methods = (Stack)(m_ThreadMethods[nThreadId]);
+				Methods = (Stack)m_ThreadMethods[nThreadId];
 				if (Methods == null) {
 					Methods = new Stack();
 					m_ThreadMethods.Add(nThreadId, Methods);
@@ -103,7 +103,7 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 			}
 			Result = Result.Replace('\r', ' ');
 			Result = Result.Replace('\n', ' ');
-			if ((aObj is string))
+			if (aObj is string)
 				Result = '"' + Result + '"';
 			if (Cancel)
 				Result += " ...";
@@ -125,7 +125,7 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 			ThreadName = Thread.CurrentThread.Name;
 			if (ThreadName == null)
 				ThreadName = "(unnamed)";
-			Target.TraceMessage(aMessage, aSeverity, string.Format("{2} (Thread {0}, \'{1}\')", GetCurrentThreadId().ToString(), ThreadName, aSource));
+			Target.TraceMessage(aMessage, aSeverity, string.Format("{2} (Thread {0}, '{1}')", GetCurrentThreadId().ToString(), ThreadName, aSource));
 			if (aIndents > 0)
 				Target.IndentLevel += aIndents;
 		}
@@ -150,8 +150,8 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 				return;
 
 			ParameterInfo[] MethodParameters = aMethod.GetParameters();
-			Parameters = new string[(MethodParameters.Length - 1 + 1)];
-			for (int i = 0, loopTo = MethodParameters.Length - 1; i <= loopTo; i++) {
+			Parameters = new string[MethodParameters.Length];
+			for (int i = 0; i < MethodParameters.Length; i++) {
 				string strValue = "(unknown)";
 				// Parameters with no matching argument show as "(unknown)"; surplus arguments are
 				// dropped.
@@ -172,7 +172,7 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 			if (Methods.Count <= 0)
 				return;
 
-			MethodBase Method = (MethodBase)(Methods.Pop());
+			MethodBase Method = (MethodBase)Methods.Pop();
 			m_nStacked -= 1;
 
 			// trace
@@ -194,7 +194,7 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 			if (Methods.Count <= 0)
 				return;
 
-			MethodBase Method = (MethodBase)(Methods.Pop());
+			MethodBase Method = (MethodBase)Methods.Pop();
 			m_nStacked -= 1;
 
 			// trace
@@ -260,7 +260,7 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 		{
 			Stack Methods = GetMethods();
 			if (aCallDepth >= 0 && aCallDepth < Methods.Count)
-				return (MethodBase)(Methods.ToArray().GetValue(aCallDepth));
+				return (MethodBase)Methods.ToArray().GetValue(aCallDepth);
 			else
 				return null;
 		}

@@ -93,19 +93,19 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 				return "(Nothing)";
 
 			string Result;
-			bool Cancel;
+			bool Truncated;
 
 			Result = aObj.ToString();
-			Cancel = false;
+			Truncated = false;
 			if (Result.Length > m_nMaxArgumentLength) {
 				Result = Result.Substring(0, m_nMaxArgumentLength);
-				Cancel = true;
+				Truncated = true;
 			}
 			Result = Result.Replace('\r', ' ');
 			Result = Result.Replace('\n', ' ');
 			if (aObj is string)
 				Result = '"' + Result + '"';
-			if (Cancel)
+			if (Truncated)
 				Result += " ...";
 			return Result;
 		}
@@ -214,17 +214,17 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 
 		public void ReportMessage(MethodBase aMethod, object aArgument, string aVerb = "reports", ITracer.RTSeverity aSeverity = ITracer.RTSeverity.Information)
 		{
-			string strFormat;
+			string strMethodName;
 			string strSource;
 			if (aMethod != null) {
-				strFormat = BuildMethodName(aMethod);
+				strMethodName = BuildMethodName(aMethod);
 				strSource = GetAssemblyTitle(aMethod.DeclaringType.Assembly);
 			} else {
-				strFormat = "Untraced method";
+				strMethodName = "Untraced method";
 				strSource = GetAssemblyTitle(Assembly.GetCallingAssembly());
 			}
 
-			string strMessage = string.Format("{0} {1} {2}", strFormat, aVerb, GetStringRepresentation(aArgument));
+			string strMessage = string.Format("{0} {1} {2}", strMethodName, aVerb, GetStringRepresentation(aArgument));
 			PrintOutput(strSource, strMessage, aSeverity);
 		}
 

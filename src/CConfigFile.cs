@@ -61,9 +61,8 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 				return aDefaultValue;
 			} catch (Exception e) {
 				Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(e);
-				string GetValue = aDefaultValue;
 				Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
-				return GetValue;
+				return aDefaultValue;
 			}
 		}
 
@@ -73,9 +72,8 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 				return GetValue(GetSection(aSectionName, aParentSection), aEntryName, aDefaultValue);
 			} catch (Exception e) {
 				Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(e);
-				string GetValue = aDefaultValue;
 				Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
-				return GetValue;
+				return aDefaultValue;
 			}
 		}
 
@@ -120,14 +118,12 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 		/// </summary>
 		public static string GetValue(XmlElement aEntry)
 		{
-			string ValueAttribute = aEntry.GetAttribute("value");
-			return ValueAttribute;
+			return aEntry.GetAttribute("value");
 		}
 
 		public static string GetName(XmlElement aEntry)
 		{
-			string NameAttribute = aEntry.GetAttribute("name");
-			return NameAttribute;
+			return aEntry.GetAttribute("name");
 		}
 
 		public XmlElement Settings {

@@ -68,9 +68,9 @@ namespace MIDETRA.RENLABEX.Global.Tracing
 				return ((AssemblyTitleAttribute)Attribute.GetCustomAttribute(aAssembly, typeof(AssemblyTitleAttribute))).Title;
 			} catch (Exception ex) {
 				Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
-				string GetAssemblyTitle = aAssembly.GetName().Name;
+				string strAssemblyName = aAssembly.GetName().Name;
 				Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
-				return GetAssemblyTitle;
+				return strAssemblyName;
 			}
 		}
 
